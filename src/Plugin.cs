@@ -178,6 +178,7 @@ namespace EltaLor
         // --- weather eye -------------------------------------------------
 
         static string s_warned = "";
+        static string s_windWarned = "";
         static readonly AccessTools.FieldRef<Minimap, List<Minimap.PinData>> s_pins =
             AccessTools.FieldRefAccess<Minimap, List<Minimap.PinData>>("m_pins");
 
@@ -221,9 +222,9 @@ namespace EltaLor
                 string key = "wind" + (t / 120);
                 // Matches the 60° turn threshold. DeltaAngle keeps the difference in 0–180, so a
                 // turn across 0°/360° is not counted as a large change.
-                if (diff >= 60f && s_warned != key && !s_warned.StartsWith("wind" + (t / 120 - 1), StringComparison.Ordinal))
+                if (diff >= 60f && s_windWarned != key && !s_windWarned.StartsWith("wind" + (t / 120 - 1), StringComparison.Ordinal))
                 {
-                    s_warned = key;
+                    s_windWarned = key;
                     // The angle is in radians and is read with sin on x and cos on z, the same
                     // axes Compass uses.
                     Vector3 dir = new Vector3(Mathf.Sin(later), 0f, Mathf.Cos(later));

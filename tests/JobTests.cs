@@ -85,6 +85,17 @@ public class JobTests : World
         ZNet.instance.m_netTime = (m + 1) * d - 55;
         Host.Frames(30f);
         Assert.DoesNotContain("storm", Shown());
+        // A wind turn warned inside a storm's window must not let that storm be warned again.
+        Level(35);
+        string shown = "";
+        for (long k = m + 1; !shown.Contains("wind will turn"); k++)
+        {
+            if (Stormy(k) || !Stormy(k + 1)) continue;
+            ZNet.instance.m_netTime = (k + 1) * d - 55;
+            Host.Frames(30f);
+            shown = Shown();
+            Assert.Equal(1, Count(shown, "Weather eye: a storm is coming in about"));
+        }
     }
 
     [Fact]
