@@ -22,7 +22,7 @@ public static class Host
         return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
     }
 
-    static GameObject Make(string name, Vector3 pos, params Type[] components)
+    public static GameObject Make(string name, Vector3 pos, params Type[] components)
     {
         GameObject go = new GameObject(name, components);
         go.transform.position = pos;

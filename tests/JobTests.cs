@@ -14,10 +14,9 @@ public class JobTests : World
 
     static Player Member(string name, Vector3 pos)
     {
-        GameObject go = new GameObject(name, typeof(Player), typeof(ZNetView));
-        go.transform.position = pos;
-        Api.Group.Add(go.GetComponent<Player>());
-        return go.GetComponent<Player>();
+        Player member = Host.Make(name, pos, typeof(Player), typeof(ZNetView)).GetComponent<Player>();
+        Api.Group.Add(member);
+        return member;
     }
 
     static float Drain(Player p)
