@@ -59,8 +59,8 @@ namespace EltaLor
         private sealed class Icon
         {
             public string Key;          // landmark label or player icon name
-            public string Prefix;       // default pin name
-            public string Sprite;       // icon spec
+            public string DefaultName;  // default pin name
+            public string Spec;         // icon spec
             public Color Tint = Color.white;
             public Minimap.PinType Base = Minimap.PinType.Icon2;
             public Sprite Cached;
@@ -137,8 +137,8 @@ namespace EltaLor
             // A value with no icon before the first ':' (e.g. "=:#fff") yields null and the entry
             // is skipped.
             if (parts.Length == 0 || parts[0].Trim().Length == 0) return null;
-            // Prefix starts as the key, so an entry without a default name pre-fills its own Name.
-            Icon icon = new Icon { Key = key, Sprite = parts[0].Trim(), Prefix = key };
+            // DefaultName starts as the key, so an entry without a default name pre-fills its own Name.
+            Icon icon = new Icon { Key = key, Spec = parts[0].Trim(), DefaultName = key };
             for (int i = 1; i < parts.Length; i++)
             {
                 string part = parts[i].Trim();
@@ -157,7 +157,7 @@ namespace EltaLor
                     // Everything from here on is the default name, rejoined with ':' so a name
                     // like "Ore: iron" keeps its colon; later parts are not tried as colour or
                     // base.
-                    icon.Prefix = string.Join(":", parts, i, parts.Length - i).Trim();
+                    icon.DefaultName = string.Join(":", parts, i, parts.Length - i).Trim();
                     break;
                 }
             }
@@ -174,11 +174,11 @@ namespace EltaLor
             {
                 // Game symbol icons: skill icons of the local player's skills, the Minimap location
                 // icons and status effect icons.
-                int dot = ic.Sprite.IndexOf('.');
+                int dot = ic.Spec.IndexOf('.');
                 if (dot > 0)
                 {
-                    string sheet = ic.Sprite.Substring(0, dot).ToLowerInvariant();
-                    string name = ic.Sprite.Substring(dot + 1);
+                    string sheet = ic.Spec.Substring(0, dot).ToLowerInvariant();
+                    string name = ic.Spec.Substring(dot + 1);
                     if (sheet == "skill")
                     {
                         Skills.SkillType skill = (Skills.SkillType)Enum.Parse(typeof(Skills.SkillType), name, true);
@@ -212,7 +212,7 @@ namespace EltaLor
 
                 bool vanilla = false;
                 Minimap.PinType type = Minimap.PinType.Icon3;
-                try { type = (Minimap.PinType)Enum.Parse(typeof(Minimap.PinType), ic.Sprite, true); vanilla = true; }
+                try { type = (Minimap.PinType)Enum.Parse(typeof(Minimap.PinType), ic.Spec, true); vanilla = true; }
                 catch { /* not a vanilla pin type, e.g. an item prefab name below */ }
                 if (vanilla && Minimap.instance != null)
                 {
@@ -220,14 +220,14 @@ namespace EltaLor
                 }
                 else if (ObjectDB.instance != null)
                 {
-                    GameObject prefab = ObjectDB.instance.GetItemPrefab(ic.Sprite);
+                    GameObject prefab = ObjectDB.instance.GetItemPrefab(ic.Spec);
                     ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                     if (drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null
                         && drop.m_itemData.m_shared.m_icons != null && drop.m_itemData.m_shared.m_icons.Length > 0)
                         ic.Cached = drop.m_itemData.m_shared.m_icons[0];
                 }
             }
-            catch (Exception e) { Debug.LogWarning("EltaLor pin icon '" + ic.Sprite + "': " + e.Message); }
+            catch (Exception e) { Debug.LogWarning("EltaLor pin icon '" + ic.Spec + "': " + e.Message); }
             return ic.Cached;
         }
 
@@ -532,9 +532,9 @@ namespace EltaLor
             s_placing = false;
             try
             {
-                if (s_pending != null && !string.IsNullOrEmpty(s_pending.Prefix) && __instance != null && __instance.m_nameInput != null)
+                if (s_pending != null && !string.IsNullOrEmpty(s_pending.DefaultName) && __instance != null && __instance.m_nameInput != null)
                 {
-                    __instance.m_nameInput.text = s_pending.Prefix;
+                    __instance.m_nameInput.text = s_pending.DefaultName;
                     __instance.m_nameInput.caretPosition = __instance.m_nameInput.text.Length;
                 }
             }
