@@ -243,7 +243,7 @@ namespace EltaLor
             }
             // The weak table refuses a duplicate key, so an earlier entry for a re-styled pin is
             // removed first. The table holds pins weakly, so entries go away with removed pins.
-            if (s_applied.TryGetValue(pin, out Icon old)) s_applied.Remove(pin);
+            s_applied.Remove(pin);
             s_applied.Add(pin, ic);
         }
 
@@ -387,8 +387,7 @@ namespace EltaLor
                     RectTransform bt = backdrop.GetComponent<RectTransform>();
                     bt.anchorMin = rect.anchorMin; bt.anchorMax = rect.anchorMax; bt.pivot = rect.pivot;
                     Vector2 near = start, far = start + sUnit * (extra * (cols - 1)) + dUnit * (extra * (rows - 1));
-                    Vector2 bcenter = (near + far) * 0.5f;
-                    bt.anchoredPosition = bcenter;
+                    bt.anchoredPosition = (near + far) * 0.5f;
                     // Size covers the centres from near to far plus one button, e.g. 5 columns of
                     // 24 gives 4*24+24 = 120.
                     bt.sizeDelta = new Vector2(Mathf.Abs(far.x - near.x) + extra, Mathf.Abs(far.y - near.y) + extra);

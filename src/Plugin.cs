@@ -212,8 +212,7 @@ namespace EltaLor
             }
 
             // Wind change warning: the wind angle now is compared with the angle after the warning time.
-            float now, intensity;
-            if (Wind(em, t, out now, out intensity) && Wind(em, t + (long)WeatherWarn.Value, out float later, out float inten))
+            if (Wind(em, t, out float now, out _) && Wind(em, t + (long)WeatherWarn.Value, out float later, out _))
             {
                 float diff = Mathf.Abs(Mathf.DeltaAngle(now * Mathf.Rad2Deg, later * Mathf.Rad2Deg));
                 // Wind keys cover 120-second buckets. A warning is skipped if this bucket or the
@@ -596,7 +595,7 @@ namespace EltaLor
                     Player p = Player.m_localPlayer;
                     // The postfix runs for every character's SEMan. Only the local player's drain
                     // is changed, and only with the perk.
-                    if (p == null || Traverse.Create(__instance).Field("m_character").GetValue<Character>() != (Character)p || !Api.HasPerk(Prof, TrailLevel.Value))
+                    if (p == null || Traverse.Create(__instance).Field("m_character").GetValue<Character>() != p || !Api.HasPerk(Prof, TrailLevel.Value))
                         return;
                     // Example: with 0.25, drain becomes 75% of the normal value.
                     if (p.GetCurrentBiome() == Heightmap.Biome.Swamp || WorldGenerator.InForest(p.transform.position))
